@@ -1,0 +1,38 @@
+namespace Alvovio.GIR.MessageObjectProcessor
+{
+    using System.Diagnostics;
+
+    /// <summary>
+    /// Holds the result of one launch attempt, as passed from RunProgram to the completion
+    /// callback.
+    /// </summary>
+    public sealed class ThreadStartResult
+    {
+        private bool programStarted;
+        private System.Diagnostics.Process processHandle;
+
+        public bool ProgramStarted
+        {
+            get
+            {
+                return this.programStarted;
+            }
+            set
+            {
+                this.programStarted = value;
+            }
+        }
+
+        public System.Diagnostics.Process ProcessHandle
+        {
+            get
+            {
+                return this.processHandle;
+            }
+            set
+            {
+                this.processHandle = value;
+            }
+        }
+    }
+}
