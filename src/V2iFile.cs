@@ -363,9 +363,9 @@ namespace Alvovio.GIR.MessageObjectProcessor
                 return true;
             }
 
-            // Reset comes before queuing. The event is set only if the work item was queued, so a
-            // failed queue returns false at once instead of waiting.
-            this.mountingThreadEvent.Reset();
+            // Set comes before queuing, so a mount that completes at once cannot have its Reset
+            // undone by a late Set. A failed queue resets it, so false returns at once.
+            this.mountingThreadEvent.Set();
 
             MountArgs mountArgs = new MountArgs();
 
@@ -374,11 +374,9 @@ namespace Alvovio.GIR.MessageObjectProcessor
             mountArgs.MountThreadComplete = new MountThreadCompleteDelegate(this.MountCompleteCallback);
             mountArgs.Win2kDriveLetter = driveLetter;
 
-            if (ThreadPool.QueueUserWorkItem(new WaitCallback(RecoveryPointMountDriver.Instance.Mount), mountArgs))
+            if (!ThreadPool.QueueUserWorkItem(new WaitCallback(RecoveryPointMountDriver.Instance.Mount), mountArgs))
             {
-                // Set runs after the item is queued, so a very fast callback can Reset before this
-                // Set, and then the loop below would never end.
-                this.mountingThreadEvent.Set();
+                this.mountingThreadEvent.Reset();
             }
 
             // This blocks the caller while pumping messages; MountCompleteCallback ends the loop
