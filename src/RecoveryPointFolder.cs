@@ -253,7 +253,7 @@ namespace Alvovio.GIR.MessageObjectProcessor
                         else if (Path.GetExtension (v2iFileName) == ".d2i")
                         {
                             // When dedupe is not allowed, the search name stays empty, and
-                            // Directory.GetFiles then matches no files.
+                            // then no files are searched for.
                             if (RTCController.AllowDedupe)
                             {
                                 v2iFileSearchName = v2iFileName.Substring(0, v2iFileName.Length - 7) + "*.*";
@@ -267,7 +267,7 @@ namespace Alvovio.GIR.MessageObjectProcessor
                         }
 
 
-                        string[] v2iFiles = Directory.GetFiles(svi.DirectoryName, v2iFileSearchName);
+                        string[] v2iFiles = (v2iFileSearchName.Length == 0) ? new string[0] : Directory.GetFiles(svi.DirectoryName, v2iFileSearchName);
 
                         //
                         // Avoid System State file, *_s01.v2i or *_s1.v2i
