@@ -3,6 +3,7 @@
 namespace RPAM
 {
     using System;
+    using System.Diagnostics;
     using System.IO;
     using System.IO.Compression;
 
@@ -107,19 +108,16 @@ namespace RPAM
 
                 if (letter != null && (!info.Locked || (info.Password != null && info.Password == args.Password)))
                 {
-                    mountedPath = Path.Combine(this.mountRoot, letter);
-                    this.Extract(info.FilePath, mountedPath);
+                    string target = Path.Combine(this.mountRoot, letter);
+                    this.Extract(info.FilePath, target);
+                    mountedPath = target;
                     result = 0;
                 }
             }
-            catch (Exception)
+            catch (Exception exception)
             {
-                result = RecoveryPointMountDriver.MountFailed;
-            }
-
-            if (result != 0)
-            {
-                mountedPath = string.Empty;
+                // An image that cannot be read or extracted does not mount.
+                Trace.WriteLine(exception.ToString());
             }
 
             args.MountThreadComplete.Invoke(result, mountedPath);
