@@ -307,6 +307,8 @@ namespace Alvovio.GIR.MessageObjectProcessor
                 }
             }
 
+            this.v2iImageInfoList.AddRange(v2iFileList);
+
             foreach (V2iFile v2i in v2iFileList)
             {
                 // Unlike the other Initialize overload, a failing image is skipped and the rest

@@ -446,9 +446,9 @@ namespace Alvovio.GIR.MessageObjectProcessor
         }
 
         /// <summary>
-        /// Runs on a thread-pool thread. The semaphore starts at count 0, so WaitOne blocks until
+        /// Runs on a thread-pool thread. The semaphore starts at count 0, so the wait lasts until
         /// the started service releases it, and that release is the signal that the service is
-        /// ready.
+        /// ready. If the service exits first, the start has failed.
         /// </summary>
         private void RunProgram(object suppliedObject)
         {
@@ -465,11 +465,12 @@ namespace Alvovio.GIR.MessageObjectProcessor
                     result.ProcessHandle.StartInfo.WorkingDirectory = Path.GetDirectoryName(args.ExePath);
                     if (result.ProcessHandle.Start())
                     {
-                        // There is no timeout here, so if the service never releases the
-                        // semaphore, this thread and the UI wait loop both hang.
-                        semaphore.WaitOne();
-                        result.ProgramStarted = true;
+                        while (!result.ProgramStarted && !result.ProcessHandle.HasExited)
+                        {
+                            result.ProgramStarted = semaphore.WaitOne(100, false);
+                        }
                     }
+                    semaphore.Close();
                 }
             }
             // args is dereferenced here even when the cast above failed.

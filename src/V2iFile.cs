@@ -408,6 +408,10 @@ namespace Alvovio.GIR.MessageObjectProcessor
 
             try
             {
+                // A mounted image is dismounted first, as Mount does not try the password of a
+                // mounted image.
+                this.Dismount();
+
                 // An empty drive letter lets the mount driver choose one; a successful mount is
                 // taken as proof that the password is right.
                 PasswordVerified = this.Mount(string.Empty, password);

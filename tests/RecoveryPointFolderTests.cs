@@ -63,6 +63,7 @@ namespace Alvovio.GIR.MessageObjectProcessor.Tests
             RecoveryPointFolder folder = new RecoveryPointFolder();
             Assert.Equal(RecoveryPointFolder.ErrorCode.Success, folder.Initialize(svi, delegate(object image) { return "sv2i-secret"; }));
             Assert.Equal(new string[] { "C_Drive001.v2i", "C_Drive001_i001.iv2i", "C_Drive002_i002.iv2i" }, FileNames(folder));
+            Assert.Equal(new string[] { Path.Combine(this.images.Folder, "C_Drive001.v2i") }, Names(folder.GetMountList(Older.ToLocalTime())));
 
             RTCController.AllowDedupe = true;
             try
