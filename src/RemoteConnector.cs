@@ -41,8 +41,7 @@ namespace Alvovio.GIR.MessageObjectProcessor
         private const string SemaphoreName = @"Global\ShimServer";
         public const string VCx64RuntimePath = @"\win64\vcredist_x64.exe";
         /// <summary>
-        /// This is the same URI that Initialize registers for Remote_EdbEngine, so both must change
-        /// together.
+        /// The URI that Initialize registers for Remote_EdbEngine.
         /// </summary>
         private const string ipcKey = "ipc://ExchangeRetrieve/ShimServer";
         private bool is64BitEngineRunning = false;
@@ -122,7 +121,7 @@ namespace Alvovio.GIR.MessageObjectProcessor
                     if (flag)
                     {
                         DebugController.OutputDebugInfo("Register Activated ClientType for Remote Exchange Engine");
-                        RemotingConfiguration.RegisterActivatedClientType(new ActivatedClientTypeEntry(typeof(Remote_EdbEngine), "ipc://ExchangeRetrieve/ShimServer"));
+                        RemotingConfiguration.RegisterActivatedClientType(new ActivatedClientTypeEntry(typeof(Remote_EdbEngine), RemoteConnector.ipcKey));
                     }
                     this.isInitialized = true;
                 }
@@ -456,7 +455,7 @@ namespace Alvovio.GIR.MessageObjectProcessor
             ThreadStartArgs args = suppliedObject as ThreadStartArgs;
             if (args != null)
             {
-                Semaphore semaphore = new Semaphore(0, 1, @"Global\ShimServer");
+                Semaphore semaphore = new Semaphore(0, 1, RemoteConnector.SemaphoreName);
                 if (semaphore != null)
                 {
                     result.ProcessHandle = new Process();
