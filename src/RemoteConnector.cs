@@ -105,20 +105,20 @@ namespace Alvovio.GIR.MessageObjectProcessor
             {
                 try
                 {
-                    bool flag = true;
+                    bool registerClientType = true;
                     IChannel channel = ChannelServices.GetChannel("ipc client");
                     if (channel != null)
                     {
                         DebugController.OutputDebugInfo("Unregister the channel : " + channel.ChannelName);
                         ChannelServices.UnregisterChannel(channel);
-                        flag = false;
+                        registerClientType = false;
                     }
-                    IpcClientChannel chnl = new IpcClientChannel();
+                    IpcClientChannel clientChannel = new IpcClientChannel();
                     // The second argument turns security on, so the server channel has to accept
                     // secured connections.
-                    ChannelServices.RegisterChannel(chnl, true);
-                    DebugController.OutputDebugInfo("Register the channel : " + chnl.ChannelName);
-                    if (flag)
+                    ChannelServices.RegisterChannel(clientChannel, true);
+                    DebugController.OutputDebugInfo("Register the channel : " + clientChannel.ChannelName);
+                    if (registerClientType)
                     {
                         DebugController.OutputDebugInfo("Register Activated ClientType for Remote Exchange Engine");
                         RemotingConfiguration.RegisterActivatedClientType(new ActivatedClientTypeEntry(typeof(Remote_EdbEngine), RemoteConnector.ipcKey));
@@ -302,13 +302,13 @@ namespace Alvovio.GIR.MessageObjectProcessor
                     process.Kill();
                 }
             }
-            ThreadStartArgs suppliedObject = new ThreadStartArgs();
-            suppliedObject.ConnectThreadComplete = new ConnectTheadCompleteDelegate(this.ConnectCompleteCallback);
-            suppliedObject.ExePath = this.shimServicePath;
+            ThreadStartArgs threadStartArgs = new ThreadStartArgs();
+            threadStartArgs.ConnectThreadComplete = new ConnectTheadCompleteDelegate(this.ConnectCompleteCallback);
+            threadStartArgs.ExePath = this.shimServicePath;
             // The event must be set before queuing; otherwise the waiting loop in StartEngine
             // could see it unset and return before the thread runs.
             this.isConnectThreadRunning.Set();
-            return ThreadPool.QueueUserWorkItem(new WaitCallback(this.RunProgram), suppliedObject);
+            return ThreadPool.QueueUserWorkItem(new WaitCallback(this.RunProgram), threadStartArgs);
         }
 
         private bool Start32bitShimService()
@@ -331,11 +331,11 @@ namespace Alvovio.GIR.MessageObjectProcessor
                     process.Kill();
                 }
             }
-            ThreadStartArgs suppliedObject = new ThreadStartArgs();
-            suppliedObject.ConnectThreadComplete = new ConnectTheadCompleteDelegate(this.ConnectComplete32bitExCallback);
-            suppliedObject.ExePath = this.x86ShimServicePath;
+            ThreadStartArgs threadStartArgs = new ThreadStartArgs();
+            threadStartArgs.ConnectThreadComplete = new ConnectTheadCompleteDelegate(this.ConnectComplete32bitExCallback);
+            threadStartArgs.ExePath = this.x86ShimServicePath;
             this.isConnectThreadRunning.Set();
-            return ThreadPool.QueueUserWorkItem(new WaitCallback(this.RunProgram), suppliedObject);
+            return ThreadPool.QueueUserWorkItem(new WaitCallback(this.RunProgram), threadStartArgs);
         }
 
         /// <summary>
@@ -346,11 +346,11 @@ namespace Alvovio.GIR.MessageObjectProcessor
         private string GetShimServicePath()
         {
             string path = string.Empty;
-            string str2 = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            path = Path.Combine(str2, WinShimServiceExePath);
+            string assemblyDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            path = Path.Combine(assemblyDirectory, WinShimServiceExePath);
             if (!File.Exists(path))
             {
-                path = (str2.Contains("release")) ? (str2 + Win64ShimServiceExeReleaseDirPath) : (str2 + Win64ShimServiceExeDebugDirPath);
+                path = (assemblyDirectory.Contains("release")) ? (assemblyDirectory + Win64ShimServiceExeReleaseDirPath) : (assemblyDirectory + Win64ShimServiceExeDebugDirPath);
             }
             return path;
         }
@@ -358,13 +358,13 @@ namespace Alvovio.GIR.MessageObjectProcessor
         private string Get32bitShimServicePath()
         {
             string path = string.Empty;
-            string str2 = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            string assemblyDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             // On a 64-bit OS the 32-bit binary sits in the win32 subfolder; on a 32-bit OS the
             // main ShimService.exe is already 32-bit.
-            path = Environment.Is64BitOperatingSystem ? Path.Combine(str2, Win32ShimServiceExePath) : Path.Combine(str2, WinShimServiceExePath);
+            path = Environment.Is64BitOperatingSystem ? Path.Combine(assemblyDirectory, Win32ShimServiceExePath) : Path.Combine(assemblyDirectory, WinShimServiceExePath);
             if (!File.Exists(path))
             {
-                path = (str2.Contains("release")) ? (str2 + Win32ShimServiceExeReleaseDirPath) : (str2 + Win32ShimServiceExeDebugDirPath);
+                path = (assemblyDirectory.Contains("release")) ? (assemblyDirectory + Win32ShimServiceExeReleaseDirPath) : (assemblyDirectory + Win32ShimServiceExeDebugDirPath);
             }
             return path;
         }

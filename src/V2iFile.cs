@@ -404,7 +404,7 @@ namespace Alvovio.GIR.MessageObjectProcessor
                 throw new NullReferenceException("Password cannot be null or empty");
             }
 
-            bool PasswordVerified = false;
+            bool passwordVerified = false;
 
             try
             {
@@ -414,13 +414,13 @@ namespace Alvovio.GIR.MessageObjectProcessor
 
                 // An empty drive letter lets the mount driver choose one; a successful mount is
                 // taken as proof that the password is right.
-                PasswordVerified = this.Mount(string.Empty, password);
+                passwordVerified = this.Mount(string.Empty, password);
 
                 // Assuming that if mount is successful, we have the right password
                 // Authentication Vista CAT Performance Fix: Applying the password 
                 // only on successful mounting of the v2i instead of having it for 
                 // every time we hit the cell containing v2i
-                if (PasswordVerified)
+                if (passwordVerified)
                 {
                     // Apply the password to Configuration and the file
                     RecoveryPointAccessor.Config.AddPassword(password);
@@ -447,7 +447,7 @@ namespace Alvovio.GIR.MessageObjectProcessor
                 // Values are default already
             }
 
-            return PasswordVerified;
+            return passwordVerified;
         }
 
 
