@@ -245,7 +245,6 @@ namespace Alvovio.GIR.MessageObjectProcessor
                 {
                     process.Kill();
                 }
-                processesByName = null;
                 processesByName = Process.GetProcessesByName(Win32ShimServiceProcessName);
                 foreach (Process process in processesByName)
                 {
@@ -295,7 +294,6 @@ namespace Alvovio.GIR.MessageObjectProcessor
             }
             if (!this.is32BitEngineRunning)
             {
-                processesByName = null;
                 processesByName = Process.GetProcessesByName(Win32ShimServiceProcessName);
                 foreach (Process process in processesByName)
                 {
@@ -324,7 +322,6 @@ namespace Alvovio.GIR.MessageObjectProcessor
             }
             if (!this.is32BitEngineRunning)
             {
-                processesByName = null;
                 processesByName = Process.GetProcessesByName(Win32ShimServiceProcessName);
                 foreach (Process process in processesByName)
                 {
@@ -345,9 +342,8 @@ namespace Alvovio.GIR.MessageObjectProcessor
         /// </summary>
         private string GetShimServicePath()
         {
-            string path = string.Empty;
             string assemblyDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            path = Path.Combine(assemblyDirectory, WinShimServiceExePath);
+            string path = Path.Combine(assemblyDirectory, WinShimServiceExePath);
             if (!File.Exists(path))
             {
                 path = (assemblyDirectory.Contains("release")) ? (assemblyDirectory + Win64ShimServiceExeReleaseDirPath) : (assemblyDirectory + Win64ShimServiceExeDebugDirPath);
@@ -357,11 +353,10 @@ namespace Alvovio.GIR.MessageObjectProcessor
 
         private string Get32bitShimServicePath()
         {
-            string path = string.Empty;
             string assemblyDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             // On a 64-bit OS the 32-bit binary sits in the win32 subfolder; on a 32-bit OS the
             // main ShimService.exe is already 32-bit.
-            path = Environment.Is64BitOperatingSystem ? Path.Combine(assemblyDirectory, Win32ShimServiceExePath) : Path.Combine(assemblyDirectory, WinShimServiceExePath);
+            string path = Environment.Is64BitOperatingSystem ? Path.Combine(assemblyDirectory, Win32ShimServiceExePath) : Path.Combine(assemblyDirectory, WinShimServiceExePath);
             if (!File.Exists(path))
             {
                 path = (assemblyDirectory.Contains("release")) ? (assemblyDirectory + Win32ShimServiceExeReleaseDirPath) : (assemblyDirectory + Win32ShimServiceExeDebugDirPath);
@@ -407,35 +402,32 @@ namespace Alvovio.GIR.MessageObjectProcessor
 
             if (File.Exists(dll))
             {
-                Process process2 = new Process();
                 ProcessStartInfo info2 = new ProcessStartInfo();
                 info2.Arguments = "/s \"" + dll + "\"";
                 info2.FileName = regsvr32;
                 info2.WorkingDirectory = Path.GetDirectoryName(dll);
-                process2 = Process.Start(info2);
+                Process.Start(info2);
             }
 
             dll = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\ExchMapi32\ExchMapi32SvcPS64.dll";
 
             if (File.Exists(dll))
             {
-                Process process3 = new Process();
                 ProcessStartInfo info3 = new ProcessStartInfo();
                 info3.Arguments = "/s \"" + dll + "\"";
                 info3.FileName = regsvr32;
                 info3.WorkingDirectory = Path.GetDirectoryName(dll);
-                process3 = Process.Start(info3);
+                Process.Start(info3);
             }
 
             dll = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\ExchMapi32\ExchMapi32Svc.exe";
             if (File.Exists(dll))
             {
-                Process process4 = new Process();
                 ProcessStartInfo info4 = new ProcessStartInfo();
                 info4.Arguments = "/regserver";
                 info4.FileName = dll;
                 info4.WorkingDirectory = Path.GetDirectoryName(dll);
-                process4 = Process.Start(info4);
+                Process.Start(info4);
             }
 
             const int INSTALLSTATE_DEFAULT = 5;

@@ -9,7 +9,7 @@ namespace Alvovio.GIR.MessageObjectProcessor
     public sealed class ThreadStartResult
     {
         private bool programStarted;
-        private System.Diagnostics.Process processHandle;
+        private Process processHandle;
 
         public bool ProgramStarted
         {
@@ -23,7 +23,7 @@ namespace Alvovio.GIR.MessageObjectProcessor
             }
         }
 
-        public System.Diagnostics.Process ProcessHandle
+        public Process ProcessHandle
         {
             get
             {
