@@ -254,11 +254,10 @@ namespace Alvovio.GIR.MessageObjectProcessor
         }
 
         /// <summary>
-        /// Despite the name, this returns true only when the process runs under WOW64, that is a
-        /// 32-bit process on a 64-bit OS. If the call fails, pWow64Process stays 0 and the result
-        /// is false.
+        /// Returns true only when the process runs under WOW64, that is a 32-bit process on a
+        /// 64-bit OS. If the call fails, pWow64Process stays 0 and the result is false.
         /// </summary>
-        public static bool Is64BitProcess()
+        public static bool IsWow64()
         {
             uint pWow64Process = 0;
             try

@@ -45,10 +45,10 @@ namespace Alvovio.GIR.MessageObjectProcessor.Tests
         }
 
         [Fact]
-        public void Is64BitProcessIsFalseInA64BitProcess()
+        public void IsWow64IsFalseInA64BitProcess()
         {
             Assert.True(Environment.Is64BitProcess);
-            Assert.False(RemoteConnector.Is64BitProcess());
+            Assert.False(RemoteConnector.IsWow64());
         }
     }
 }
